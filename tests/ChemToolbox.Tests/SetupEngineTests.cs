@@ -107,6 +107,35 @@ namespace ChemToolbox.Tests
         }
 
         [Fact]
+        public void InstallWritesTheBundleWithPlugInPdfSharpAndTheYearsSeries()
+        {
+            var cad = new InstalledCad { VersionKey = "R22.0", ProductKey = "ACAD-1001:804", Year = 2018, Payload = "2018" };
+
+            string bundle = SetupEngine.Install(cad);
+
+            Assert.Equal(Path.Combine(Plugins, "ChemToolbox2018.bundle"), bundle);
+            string windows = Path.Combine(bundle, "Contents", "Windows");
+            Assert.Equal(File.ReadAllBytes(typeof(FramePlot.PlotService).Assembly.Location), File.ReadAllBytes(Path.Combine(windows, "ChemToolbox.dll")));
+            Assert.Equal("PdfSharp", AssemblyName.GetAssemblyName(Path.Combine(windows, "PdfSharp.dll")).Name);
+            string xml = File.ReadAllText(Path.Combine(bundle, "PackageContents.xml"));
+            Assert.Contains("SeriesMin=\"R22.0\" SeriesMax=\"R22.0\"", xml);
+            Assert.Contains("ModuleName=\"./Contents/Windows/ChemToolbox.dll\"", xml);
+        }
+
+        [Fact]
+        public void SilentInstallWritesABundleForEverySupportedVersion()
+        {
+            AddCad("R23.1", "ACAD-3001:804", "cad2020");
+            AddCad("R19.1", "ACAD-D001:804", "cad2014");
+
+            typeof(SetupEngine).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--install-all" } });
+
+            Assert.True(File.Exists(Path.Combine(Plugins, "ChemToolbox2020.bundle", "Contents", "Windows", "ChemToolbox.dll")));
+            Assert.Contains("R23.1", File.ReadAllText(Path.Combine(Plugins, "ChemToolbox2020.bundle", "PackageContents.xml")));
+            Assert.False(Directory.Exists(Path.Combine(Plugins, "ChemToolbox2014.bundle")));
+        }
+
+        [Fact]
         public void UninstallRemovesBundlePortableFoldersAndDemandLoadKey()
         {
             var cad = new InstalledCad { VersionKey = "R23.1", ProductKey = "ACAD-3001:804", Year = 2020, Payload = "2020" };
