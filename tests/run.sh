@@ -7,7 +7,7 @@ dotnet build ChemToolbox.sln -c Release -nologo -v quiet
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 out=$(mktemp -d)
 status=0
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+timeout 900 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/ChemToolbox.Tests/bin/Release/net48/ChemToolbox.Tests.dll -noshadow -xml "$out/results.xml" || status=$?
 passed=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*' || echo 0)
 failed=$(grep -o '<assembly [^>]*' "$out/results.xml" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*' || echo 0)
