@@ -6,6 +6,9 @@ cd "$(dirname "$0")/.."
 dotnet build ChemToolbox.sln -c Release -nologo -v quiet
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 out=$(mktemp -d)
+# The tests install, uninstall and save settings under ApplicationData and LocalApplicationData:
+# Mono takes those from XDG_CONFIG_HOME and XDG_DATA_HOME, here kept apart from the real ones.
+export XDG_CONFIG_HOME="$out/config" XDG_DATA_HOME="$out/data"
 status=0
 timeout 900 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/ChemToolbox.Tests/bin/Release/net48/ChemToolbox.Tests.dll -noshadow -xml "$out/results.xml" || status=$?

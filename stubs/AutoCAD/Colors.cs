@@ -8,16 +8,13 @@ namespace Autodesk.AutoCAD.Colors
 
     public sealed class Color
     {
-        private Color(short colorIndex)
+        private Color()
         {
-            ColorIndex = colorIndex;
         }
-
-        public short ColorIndex { get; }
 
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex)
         {
-            return new Color(colorIndex);
+            return new Color();
         }
     }
 }

@@ -216,11 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; }
         public AttributeCollection AttributeCollection { get; }
 
-        public string Name
-        {
-            get { return ((BlockTableRecord)BlockTableRecord.Database.Get(BlockTableRecord)).Name; }
-        }
-
         public override Extents3d GeometricExtents
         {
             get
@@ -303,7 +298,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
     }
 
-    public sealed class Database : IDisposable
+    public sealed class Database
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 1;
@@ -338,10 +333,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.Database != this || !_objects.TryGetValue(id.Handle, out obj))
                 throw new InvalidOperationException("eInvalidObjectId");
             return obj;
-        }
-
-        public void Dispose()
-        {
         }
     }
 

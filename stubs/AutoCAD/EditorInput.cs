@@ -42,8 +42,6 @@ namespace Autodesk.AutoCAD.EditorInput
             _ids = ids;
         }
 
-        public int Count { get { return _ids.Length; } }
-
         public ObjectId[] GetObjectIds()
         {
             return (ObjectId[])_ids.Clone();

@@ -12,10 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum PlotType
     {
-        Display = 0,
-        Extents = 1,
-        Limits = 2,
-        View = 3,
         Window = 4,
         Layout = 5
     }
@@ -28,9 +24,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum PlotPaperUnit
     {
-        Inches = 0,
-        Millimeters = 1,
-        Pixels = 2
+        Millimeters = 1
     }
 
     public struct CustomScale
@@ -49,10 +43,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType)
         {
-            ModelType = modelType;
         }
 
-        public bool ModelType { get; }
         public string PlotConfigurationName { get; internal set; }
         public string CanonicalMediaName { get; internal set; }
         public Extents2d PlotWindowArea { get; internal set; }

@@ -13,20 +13,16 @@ namespace Autodesk.AutoCAD.PlottingServices
     public enum ProcessPlotState
     {
         NotPlotting = 0,
-        ForegroundPlotting = 1,
-        BackgroundPlotting = 2
+        ForegroundPlotting = 1
     }
 
     public enum PreviewEngineFlags
     {
-        Plot = 1,
-        NextSheet = 2,
-        PreviousSheet = 4
+        Plot = 1
     }
 
     public enum MatchingPolicy
     {
-        MatchDisabled = 0,
         MatchEnabled = 1
     }
 
@@ -70,7 +66,7 @@ namespace Autodesk.AutoCAD.PlottingServices
         }
     }
 
-    public sealed class PlotEngine : IDisposable
+    public sealed class PlotEngine
     {
         private readonly bool _writes;
         private PdfDocument _pdf;
@@ -123,11 +119,6 @@ namespace Autodesk.AutoCAD.PlottingServices
         public void Destroy()
         {
             PlotFactory.ProcessPlotState = ProcessPlotState.NotPlotting;
-        }
-
-        public void Dispose()
-        {
-            Destroy();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -28,12 +29,17 @@ namespace ChemToolbox.Tests
             get { return Path.Combine(AppData, "Autodesk", "ApplicationPlugins"); }
         }
 
+        private readonly List<string> _keys = new List<string>();
+
         public void Dispose()
         {
-            foreach (string ver in new[] { "R23.1", "R22.0", "R19.1", "R24.9", "R24.2" })
+            // Only the product keys made here go, and a version key left empty by that.
+            foreach (string key in _keys)
             {
-                Registry.LocalMachine.DeleteSubKeyTree(AcadRoot + @"\" + ver, false);
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Autodesk\AutoCAD\" + ver, false);
+                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                string version = key.Substring(0, key.LastIndexOf('\\'));
+                using (RegistryKey parent = Registry.LocalMachine.OpenSubKey(version))
+                    if (parent != null && parent.SubKeyCount == 0) Registry.LocalMachine.DeleteSubKey(version, false);
             }
             if (Directory.Exists(_root)) Directory.Delete(_root, true);
             foreach (string year in new[] { "2018", "2020" })
@@ -47,9 +53,16 @@ namespace ChemToolbox.Tests
             string dir = Path.Combine(_root, folder);
             Directory.CreateDirectory(dir);
             if (withExe) File.WriteAllText(Path.Combine(dir, "acad.exe"), "");
-            using (var key = Registry.LocalMachine.CreateSubKey(AcadRoot + @"\" + version + @"\" + product))
-                key.SetValue("AcadLocation", dir + @"\");
-            return dir;
+            return AddKey(version, product, dir + @"\");
+        }
+
+        public string AddKey(string version, string product, string location)
+        {
+            // The product names carry "-test", so no real install's key is touched.
+            _keys.Add(AcadRoot + @"\" + version + @"\" + product + "-test");
+            using (var key = Registry.LocalMachine.CreateSubKey(_keys[_keys.Count - 1]))
+                key.SetValue("AcadLocation", location);
+            return location.TrimEnd('\\');
         }
 
         public InstalledCad[] DetectOwn()
@@ -62,8 +75,7 @@ namespace ChemToolbox.Tests
         {
             AddCad("R22.0", "ACAD-1001:804", "cad2018");
             string cad2020 = AddCad("R23.1", "ACAD-3001:804", "cad2020");
-            using (var key = Registry.LocalMachine.CreateSubKey(AcadRoot + @"\R23.1\ACAD-3002:409"))
-                key.SetValue("AcadLocation", cad2020);
+            AddKey("R23.1", "ACAD-3002:409", cad2020);
             AddCad("R19.1", "ACAD-D001:804", "cad2014");
             AddCad("R24.9", "ACAD-5001:804", "noexe", false);
 
