@@ -13,7 +13,7 @@ namespace FramePlot
     {
         private static readonly double[] PreferredScales =
         {
-            1.0, 50.0, 100.0, 1000.0, 500.0,
+            1.0, 50.0, 100.0, 500.0, 1000.0,
         };
 
         public static void Apply(FrameItem item, double mmPerUnit)

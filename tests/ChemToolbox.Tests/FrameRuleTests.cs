@@ -32,6 +32,12 @@ namespace ChemToolbox.Tests
             Assert.Equal(594.0, loose.PaperWidthMm);
             Assert.Equal(100.0, loose.ScaleDenominator);
             Assert.Equal("29700×84100", loose.DrawingSizeText);
+
+            // 200 m by 150 m holds on A4 at 1:1000 and on A2 at 1:500: the finer scale wins.
+            FrameItem site = Frame(0, 0, 200000, 150000);
+            FrameCalculator.Apply(site, 1.0);
+            Assert.Equal("A2", site.PaperName);
+            Assert.Equal("1:500", site.ScaleText);
         }
 
         [Fact]
