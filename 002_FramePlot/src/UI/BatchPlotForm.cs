@@ -41,6 +41,7 @@ namespace FramePlot.UI
         private int _numberLength;
         private string _sortMode;
         private readonly List<Image> _thumbs = new List<Image>();
+        private ContextMenuStrip _cellMenu;
 
         public List<FrameItem> Frames { get { return _items; } }
         public PlotOptions Options { get; private set; }
@@ -806,6 +807,9 @@ namespace FramePlot.UI
         {
             Rectangle rc = _grid.GetCellDisplayRectangle(columnIndex, rowIndex, true);
             Point p = new Point(rc.Left, rc.Bottom);
+            // Only the menu on show is kept; the one before it has closed and is disposed.
+            if (_cellMenu != null) _cellMenu.Dispose();
+            _cellMenu = menu;
             menu.Show(_grid, p);
         }
 
@@ -1091,12 +1095,13 @@ namespace FramePlot.UI
 
         protected override void Dispose(bool disposing)
         {
-            // Thumbnails and the pencil icon are bitmaps created by this form, so they are
-            // disposed here along with it.
+            // Thumbnails, the pencil icon and the last cell menu are created by this form, so they
+            // are disposed here along with it.
             if (disposing)
             {
                 ClearThumbs();
                 try { if (_styleIcon != null) _styleIcon.Dispose(); } catch { }
+                if (_cellMenu != null) _cellMenu.Dispose();
             }
             base.Dispose(disposing);
         }
