@@ -206,7 +206,7 @@ namespace ChemToolboxSetup
         }
 
         /// <summary>
-        /// Registry errors are swallowed so that uninstall carries on.
+        /// Registry errors are swallowed so that install and uninstall carry on.
         /// </summary>
         private static void RemoveDemandLoad(InstalledCad cad)
         {
@@ -304,6 +304,8 @@ namespace ChemToolboxSetup
                 // declaration.
                 File.WriteAllText(Path.Combine(bundle, "PackageContents.xml"), xml,
                                   new System.Text.UTF8Encoding(false));
+                // A demand-load key left from an earlier per-user install would load a second copy.
+                RemoveDemandLoad(cad);
                 return bundle;
             }
             catch (UnauthorizedAccessException)
