@@ -244,7 +244,7 @@ namespace ChemToolboxSetup
                 var done = new System.Collections.Generic.List<string>();
                 // The loop stops at the first exception. Versions already removed are not listed
                 // in the error message.
-                foreach (var c in cads) { SetupEngine.Uninstall(c); done.Add(c.Year.ToString()); }
+                foreach (var c in cads) { SetupEngine.Uninstall(c); done.Add(c.Year > 0 ? c.Year.ToString() : c.VersionKey); }
                 MessageBox.Show(this, "已卸载：AutoCAD " + string.Join("、", done.ToArray()) + "\r\n重启 AutoCAD 后 HGTBX 命令将消失。", "化工工具箱",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
