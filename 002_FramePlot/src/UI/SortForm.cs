@@ -154,7 +154,7 @@ namespace FramePlot.UI
                 // high; ox = (150 - 118) / 2 = 16.
                 int gridW = cw * 3 + gap * 2;
                 int gridH = ch * 2 + rowGap;
-                int ox = (150 - gridW) / 2;
+                int ox = (bmp.Width - gridW) / 2;
                 // Leaves room above the grid for the horizontal arrow drawn at oy - 7.
                 int oy = 18;
                 using (Font f = new Font("Segoe UI", 10f, FontStyle.Bold))
@@ -175,8 +175,8 @@ namespace FramePlot.UI
                                 g.FillRectangle(fill, x, y, cw, ch);
                                 g.DrawRectangle(pen, x, y, cw, ch);
                             }
-                            using (SolidBrush bt = new SolidBrush(n == 1 ? Color.FromArgb(210, 20, 20) : Color.FromArgb(60, 60, 60)))
-                                g.DrawString(n.ToString(), f, bt, new RectangleF(x, y, cw, ch), sf);
+                            using (SolidBrush textBrush = new SolidBrush(n == 1 ? Color.FromArgb(210, 20, 20) : Color.FromArgb(60, 60, 60)))
+                                g.DrawString(n.ToString(), f, textBrush, new RectangleF(x, y, cw, ch), sf);
                         }
                     }
                 }
@@ -214,37 +214,37 @@ namespace FramePlot.UI
             if (index == 8) return;
             // Indices 4-7 are column-first, so the first arrow is vertical on the left and the
             // second horizontal on top.
-            bool topDown = index >= 4 && index <= 7;
-            // rightDown flips the horizontal arrow to point right-to-left; leftDown flips the
+            bool byColumns = index >= 4 && index <= 7;
+            // rightToLeft flips the horizontal arrow to point right-to-left; bottomUp flips the
             // vertical arrow to point upwards.
-            bool rightDown = index == 1 || index == 3 || index == 5 || index == 7;
-            bool leftDown = index == 2 || index == 3 || index == 6 || index == 7;
+            bool rightToLeft = index == 1 || index == 3 || index == 5 || index == 7;
+            bool bottomUp = index == 2 || index == 3 || index == 6 || index == 7;
             using (Pen pen = new Pen(Color.FromArgb(30, 120, 210), 1.8f))
             {
                 pen.EndCap = LineCap.ArrowAnchor;
-                if (!topDown)
+                if (!byColumns)
                 {
-                    Single y1 = oy - 7f;
-                    if (!rightDown) g.DrawLine(pen, ox + 4, y1, ox + w - 4, y1);
-                    else g.DrawLine(pen, ox + w - 4, y1, ox + 4, y1);
+                    float y = oy - 7f;
+                    if (!rightToLeft) g.DrawLine(pen, ox + 4, y, ox + w - 4, y);
+                    else g.DrawLine(pen, ox + w - 4, y, ox + 4, y);
                 }
                 else
                 {
-                    Single x2 = ox - 7f;
-                    if (!leftDown) g.DrawLine(pen, x2, oy + 4, x2, oy + h - 4);
-                    else g.DrawLine(pen, x2, oy + h - 4, x2, oy + 4);
+                    float x = ox - 7f;
+                    if (!bottomUp) g.DrawLine(pen, x, oy + 4, x, oy + h - 4);
+                    else g.DrawLine(pen, x, oy + h - 4, x, oy + 4);
                 }
-                if (!topDown)
+                if (!byColumns)
                 {
-                    Single x3 = ox + w + 6f;
-                    if (!leftDown) g.DrawLine(pen, x3, oy + 4, x3, oy + h - 4);
-                    else g.DrawLine(pen, x3, oy + h - 4, x3, oy + 4);
+                    float x = ox + w + 6f;
+                    if (!bottomUp) g.DrawLine(pen, x, oy + 4, x, oy + h - 4);
+                    else g.DrawLine(pen, x, oy + h - 4, x, oy + 4);
                 }
                 else
                 {
-                    Single y4 = oy - 7f;
-                    if (!rightDown) g.DrawLine(pen, ox + 4, y4, ox + w - 4, y4);
-                    else g.DrawLine(pen, ox + w - 4, y4, ox + 4, y4);
+                    float y = oy - 7f;
+                    if (!rightToLeft) g.DrawLine(pen, ox + 4, y, ox + w - 4, y);
+                    else g.DrawLine(pen, ox + w - 4, y, ox + 4, y);
                 }
             }
         }
