@@ -25,7 +25,6 @@ namespace FramePlot
             double hmm = Math.Abs(item.Height) * mmPerUnit;
             bool landscape = wmm >= hmm;
             PaperSize paper = PaperCatalog.Find(item.PaperMode);
-            PaperSize explicitPaper = paper;
             bool paperExplicit = paper != null;
             PaperSize paperHint = PaperCatalog.Find(item.PaperHint);
 
@@ -47,7 +46,7 @@ namespace FramePlot
                     if (!paperExplicit)
                         paper = inferredPaper;
                     else
-                        paper = explicitPaper.Oriented(landscape);
+                        paper = paper.Oriented(landscape);
 
                     scale = hintScale;
                     // An explicit paper may be smaller than the inferred one, so the hinted scale
@@ -270,20 +269,20 @@ namespace FramePlot
         private static PaperSize FindBestPaper(double wmm, double hmm, bool landscape)
         {
             PaperSize best = null;
-            double bestWaste = double.MaxValue;
+            double bestScore = double.MaxValue;
 
             foreach (PaperSize item in PaperCatalog.All)
             {
                 PaperSize oriented = item.Oriented(landscape);
                 if (wmm > oriented.WidthMm || hmm > oriented.HeightMm)
                     continue;
-                // This is the fill ratio, not waste: score is 1 minus fill, so the lowest score is
-                // the sheet the frame fills best. Sheets are compared at 1:1 with no slack.
-                double waste = (wmm * hmm) / (oriented.WidthMm * oriented.HeightMm);
-                double score = 1.0 - waste;
-                if (score < bestWaste)
+                // The score is 1 minus the fill ratio, so the lowest score is the sheet the frame
+                // fills best. Sheets are compared at 1:1 with no slack.
+                double fill = (wmm * hmm) / (oriented.WidthMm * oriented.HeightMm);
+                double score = 1.0 - fill;
+                if (score < bestScore)
                 {
-                    bestWaste = score;
+                    bestScore = score;
                     best = oriented;
                 }
             }
@@ -521,12 +520,12 @@ namespace FramePlot
             if (lt.Has(LayerName))
             {
                 ObjectId existing = lt[LayerName];
-                LayerTableRecord ltr0 = (LayerTableRecord)tr.GetObject(existing, OpenMode.ForWrite);
+                LayerTableRecord existingLayer = (LayerTableRecord)tr.GetObject(existing, OpenMode.ForWrite);
                 // An existing layer is forced visible and non-plottable again, since it may have
                 // been changed since the last session.
-                ltr0.IsPlottable = false;
-                ltr0.IsOff = false;
-                ltr0.IsFrozen = false;
+                existingLayer.IsPlottable = false;
+                existingLayer.IsOff = false;
+                existingLayer.IsFrozen = false;
                 return existing;
             }
 
