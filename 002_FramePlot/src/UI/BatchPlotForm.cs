@@ -759,12 +759,11 @@ namespace FramePlot.UI
             var menu = new ContextMenuStrip();
             foreach (string mode in PaperCatalog.PaperModes)
             {
-                string value = mode;
-                var menuItem = new ToolStripMenuItem(value);
-                menuItem.Checked = string.Equals(value, item.PaperMode, StringComparison.OrdinalIgnoreCase);
+                var menuItem = new ToolStripMenuItem(mode);
+                menuItem.Checked = string.Equals(mode, item.PaperMode, StringComparison.OrdinalIgnoreCase);
                 menuItem.Click += delegate
                 {
-                    item.PaperMode = value;
+                    item.PaperMode = mode;
                     Recalculate(item, row);
                     if (_highlight != null) _highlight.Update(_items);
                 };
@@ -786,15 +785,14 @@ namespace FramePlot.UI
                 modes.Add(item.ScaleText);
             foreach (string mode in modes)
             {
-                string value = mode;
-                var menuItem = new ToolStripMenuItem(value);
+                var menuItem = new ToolStripMenuItem(mode);
                 // When the mode is "自动", the entry equal to the detected scale text is checked as
                 // well, showing what the automatic mode resolved to.
-                menuItem.Checked = string.Equals(value, item.ScaleMode, StringComparison.OrdinalIgnoreCase)
-                    || (item.ScaleMode == "自动" && string.Equals(value, item.ScaleText, StringComparison.OrdinalIgnoreCase));
+                menuItem.Checked = string.Equals(mode, item.ScaleMode, StringComparison.OrdinalIgnoreCase)
+                    || (item.ScaleMode == "自动" && string.Equals(mode, item.ScaleText, StringComparison.OrdinalIgnoreCase));
                 menuItem.Click += delegate
                 {
-                    item.ScaleMode = value;
+                    item.ScaleMode = mode;
                     Recalculate(item, row);
                     if (_highlight != null) _highlight.Update(_items);
                 };
@@ -999,20 +997,19 @@ namespace FramePlot.UI
 
         private StringCollectionFallback GetStyleNames()
         {
-            StringCollectionFallback fallback = new StringCollectionFallback();
+            StringCollectionFallback styles = new StringCollectionFallback();
             // Any failure from the plot settings validator leaves an empty list, which
             // LoadSettings answers with its fallback entries.
             try
             {
-                PlotSettingsValidator validator = PlotSettingsValidator.Current;
-                System.Collections.Specialized.StringCollection names = validator.GetPlotStyleSheetList();
+                System.Collections.Specialized.StringCollection names = PlotSettingsValidator.Current.GetPlotStyleSheetList();
                 if (names != null)
                     foreach (string name in names)
-                        if (!string.IsNullOrWhiteSpace(name) && !fallback.Names.Contains(name))
-                            fallback.Names.Add(name);
+                        if (!string.IsNullOrWhiteSpace(name) && !styles.Names.Contains(name))
+                            styles.Names.Add(name);
             }
             catch { }
-            return fallback;
+            return styles;
         }
 
         private static void SelectComboText(ComboBox combo, string text)
@@ -1070,7 +1067,7 @@ namespace FramePlot.UI
                 if (h > maxH) { h = maxH; w = (int)Math.Round(maxH * ratio); }
                 // Each side is at least 8 pixels so a thin frame still shows as a box.
                 w = Math.Max(8, w); h = Math.Max(8, h);
-                int x = (58 - w) / 2, y = (38 - h) / 2;
+                int x = (bmp.Width - w) / 2, y = (bmp.Height - h) / 2;
                 using (var pen = new Pen(Color.FromArgb(70, 70, 70), 1.2F))
                     g.DrawRectangle(pen, x, y, w, h);
                 // 标题栏示意：右下角小矩形
