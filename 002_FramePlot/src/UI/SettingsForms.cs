@@ -52,11 +52,11 @@ namespace FramePlot.UI
             hint.Location = new Point(18, 78);
             Controls.Add(hint);
 
-            Label lw = new Label();
-            lw.Text = "线宽";
-            lw.AutoSize = true;
-            lw.Location = new Point(24, 121);
-            Controls.Add(lw);
+            Label widthLabel = new Label();
+            widthLabel.Text = "线宽";
+            widthLabel.AutoSize = true;
+            widthLabel.Location = new Point(24, 121);
+            Controls.Add(widthLabel);
 
             _widths = new ComboBox();
             _widths.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -174,8 +174,7 @@ namespace FramePlot.UI
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
             Controls.Add(root);
 
-            Label pl = MakeLabel("前缀");
-            root.Controls.Add(pl, 0, 0);
+            root.Controls.Add(MakeLabel("前缀"), 0, 0);
             _prefixBox = new TextBox();
             _prefixBox.Dock = DockStyle.Fill;
             _prefixBox.Text = prefix ?? string.Empty;
@@ -183,8 +182,7 @@ namespace FramePlot.UI
             root.Controls.Add(_prefixBox, 1, 0);
             root.SetColumnSpan(_prefixBox, 2);
 
-            Label ll = MakeLabel("编号位数");
-            root.Controls.Add(ll, 0, 1);
+            root.Controls.Add(MakeLabel("编号位数"), 0, 1);
             _lengthBox = new NumericUpDown();
             _lengthBox.Minimum = 1;
             _lengthBox.Maximum = 10;
@@ -194,15 +192,14 @@ namespace FramePlot.UI
             _lengthBox.Width = 80;
             _lengthBox.ValueChanged += UpdateExample;
             root.Controls.Add(_lengthBox, 1, 1);
-            Label lh = new Label();
-            lh.Text = "1~10 位";
-            lh.ForeColor = Color.DimGray;
-            lh.AutoSize = true;
-            lh.TextAlign = ContentAlignment.MiddleLeft;
-            root.Controls.Add(lh, 2, 1);
+            Label lengthHint = new Label();
+            lengthHint.Text = "1~10 位";
+            lengthHint.ForeColor = Color.DimGray;
+            lengthHint.AutoSize = true;
+            lengthHint.TextAlign = ContentAlignment.MiddleLeft;
+            root.Controls.Add(lengthHint, 2, 1);
 
-            Label sl = MakeLabel("后缀");
-            root.Controls.Add(sl, 0, 2);
+            root.Controls.Add(MakeLabel("后缀"), 0, 2);
             _suffixBox = new TextBox();
             _suffixBox.Dock = DockStyle.Fill;
             _suffixBox.Text = suffix ?? string.Empty;
@@ -210,12 +207,12 @@ namespace FramePlot.UI
             root.Controls.Add(_suffixBox, 1, 2);
             root.SetColumnSpan(_suffixBox, 2);
 
-            Label el = new Label();
-            el.Text = "示例";
-            el.Font = new Font(Font, FontStyle.Bold);
-            el.TextAlign = ContentAlignment.MiddleLeft;
-            el.Dock = DockStyle.Fill;
-            root.Controls.Add(el, 0, 3);
+            Label exampleTitle = new Label();
+            exampleTitle.Text = "示例";
+            exampleTitle.Font = new Font(Font, FontStyle.Bold);
+            exampleTitle.TextAlign = ContentAlignment.MiddleLeft;
+            exampleTitle.Dock = DockStyle.Fill;
+            root.Controls.Add(exampleTitle, 0, 3);
             _exampleLabel = new Label();
             _exampleLabel.Dock = DockStyle.Fill;
             _exampleLabel.TextAlign = ContentAlignment.MiddleLeft;
