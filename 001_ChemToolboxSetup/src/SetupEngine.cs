@@ -37,7 +37,7 @@ namespace ChemToolboxSetup
         public static List<InstalledCad> Detect()
         {
             var list = new List<InstalledCad>();
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             ScanHive(Registry.LocalMachine, @"SOFTWARE\Autodesk\AutoCAD", list, seen);
             ScanHive(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Autodesk\AutoCAD", list, seen);
             ScanHive(Registry.CurrentUser, @"SOFTWARE\Autodesk\AutoCAD", list, seen);
@@ -51,7 +51,7 @@ namespace ChemToolboxSetup
         /// whose folder holds acad.exe. Any exception ends the scan of this hive, but entries
         /// already added stay in the list.
         /// </summary>
-        private static void ScanHive(RegistryKey hive, string subKey, List<InstalledCad> list, System.Collections.Generic.HashSet<string> seen)
+        private static void ScanHive(RegistryKey hive, string subKey, List<InstalledCad> list, HashSet<string> seen)
         {
             try
             {
@@ -80,12 +80,11 @@ namespace ChemToolboxSetup
                                     // another hive or product key is skipped.
                                     if (!seen.Add(path)) continue;
 
-                                    int year = YearFromVersion(ver, path);
                                     var cad = new InstalledCad
                                     {
                                         VersionKey = ver,
                                         ProductKey = prod,
-                                        Year = year,
+                                        Year = YearFromVersion(ver, path),
                                         InstallPath = path
                                     };
                                     SetPayload(cad);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 
@@ -121,7 +123,7 @@ namespace ChemToolboxSetup
             }
             // Counted over the detected list, not the visible rows, so it matches what was added
             // above.
-            int selectableCount = System.Linq.Enumerable.Count(cads, c => c.Selectable);
+            int selectableCount = cads.Count(c => c.Selectable);
             _status.Text = cads.Count == 0
                 ? "未检测到本机安装的 AutoCAD。"
                 : "检测到 " + cads.Count + " 个版本，其中 " + selectableCount + " 个可安装。";
@@ -132,9 +134,9 @@ namespace ChemToolboxSetup
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        private System.Collections.Generic.List<InstalledCad> SelectedCads()
+        private List<InstalledCad> SelectedCads()
         {
-            var list = new System.Collections.Generic.List<InstalledCad>();
+            var list = new List<InstalledCad>();
             foreach (ListViewItem i in _list.CheckedItems)
             {
                 // The `as` cast yields null for a row with no InstalledCad tag, and that row is
@@ -147,7 +149,7 @@ namespace ChemToolboxSetup
 
         private static string RunningCadInfo()
         {
-            var running = new System.Collections.Generic.List<string>();
+            var running = new List<string>();
             // Both the interactive program and the console core are checked, because either one
             // can hold the add-on files open.
             string[] names = { "acad", "accoreconsole" };
@@ -188,7 +190,7 @@ namespace ChemToolboxSetup
             _installButton.Enabled = false;
             try
             {
-                var done = new System.Collections.Generic.List<string>();
+                var done = new List<string>();
                 foreach (var c in cads)
                 {
                     // Items that cannot be selected are skipped here even when checked, so `done`
@@ -241,7 +243,7 @@ namespace ChemToolboxSetup
                 "化工工具箱", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                var done = new System.Collections.Generic.List<string>();
+                var done = new List<string>();
                 // The loop stops at the first exception. Versions already removed are not listed
                 // in the error message.
                 foreach (var c in cads) { SetupEngine.Uninstall(c); done.Add(c.Year > 0 ? c.Year.ToString() : c.VersionKey); }

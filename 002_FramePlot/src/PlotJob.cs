@@ -10,7 +10,7 @@ namespace FramePlot
     /// the PlotInfo object and pass it into a plot engine elsewhere in
     /// the calling context.
     /// </summary>
-    public sealed class PlotJob : System.IDisposable
+    public sealed class PlotJob : IDisposable
     {
         /// <summary>
         /// Plot information specific to the job at hand.
