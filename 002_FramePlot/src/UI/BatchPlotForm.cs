@@ -178,7 +178,7 @@ namespace FramePlot.UI
 
             BuildGridColumns();
 
-            // 输出设置区：梳理为两行，避免与图框项目太近
+            // 输出设置区：分两行，避免与图框项目太近
             var group = new GroupBox();
             group.Text = "输出设置";
             group.Dock = DockStyle.Fill;
@@ -370,7 +370,7 @@ namespace FramePlot.UI
             paper.HeaderText = "纸张";
             paper.Name = "Paper";
             paper.Width = 82;
-            // 设计要求：点击具体单元格才出现下拉菜单，因此不能开启整格可编辑。
+            // 点击具体单元格才出现下拉菜单，因此不能开启整格可编辑。
             paper.ReadOnly = true;
             paper.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             // The left padding pushes the centered text to the right; both the column style and
@@ -1034,7 +1034,7 @@ namespace FramePlot.UI
             {
                 g.Clear(Color.Transparent);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                // 绘制一支倾斜的蓝色铅笔作为编辑图标，而不是纯文字。
+                // 绘制一支倾斜的蓝色铅笔作为编辑图标。
                 using (var barrel = new Pen(Color.FromArgb(35, 85, 125), 3.2F))
                 {
                     barrel.StartCap = System.Drawing.Drawing2D.LineCap.Round;
